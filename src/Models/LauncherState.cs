@@ -1,0 +1,18 @@
+namespace DreamLauncher.Models
+{
+    /// <summary>
+    /// Declaration order gives the underlying values 0 through 8.
+    /// </summary>
+    public enum LauncherState
+    {
+        Initializing,
+        CheckingForUpdates,
+        BlockedByClients,
+        Updating,
+        Verifying,
+        ReadyToPlay,
+        RestartRequired,
+        MissingRuntime,
+        Error
+    }
+}
