@@ -45,6 +45,7 @@ public partial class MainWindow
                     PopupPrimaryAxis.Horizontal)
             };
 
+        App.ApplyTheme(_viewModel.Theme);
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         Loaded += async (_, _) =>
@@ -145,6 +146,11 @@ public partial class MainWindow
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        if (e.PropertyName == nameof(MainViewModel.Theme))
+        {
+            App.ApplyTheme(_viewModel.Theme);
+        }
+
         // A minimized window still counts as hidden even though IsVisible stays true.
         var hidden = !IsVisible || WindowState == WindowState.Minimized;
         if (e.PropertyName == nameof(MainViewModel.LaunchError))
@@ -175,7 +181,7 @@ public partial class MainWindow
     {
         return state switch
         {
-            LauncherState.Ready or LauncherState.Error
+            LauncherState.ReadyToPlay or LauncherState.Error
                 or LauncherState.PromptRepair or LauncherState.Repairing or LauncherState.AutoRepairing
                 => true,
             _ => false

@@ -9,6 +9,7 @@ namespace DreamLauncher.Config
         public const string GameName = "BriteTia";
         public const string GameExecutable = "BriteTia.exe";
         public const string GameProcessName = "BriteTia";
+        public const string DreamLibFile = "DreamLib.dll";
 
         public const string LauncherApiUrl = "https://www.game.example/api/v1/launcher";
         public const string WebsiteUrl = "https://www.game.example";

@@ -1,7 +1,7 @@
 namespace DreamLauncher.Models
 {
     /// <summary>
-    /// Declaration order gives the underlying values 0 through 8.
+    /// Declaration order gives the underlying values 0 through 11.
     /// </summary>
     public enum LauncherState
     {
@@ -13,6 +13,9 @@ namespace DreamLauncher.Models
         ReadyToPlay,
         RestartRequired,
         MissingRuntime,
-        Error
+        Error,
+        PromptRepair,
+        Repairing,
+        AutoRepairing
     }
 }

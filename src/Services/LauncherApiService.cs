@@ -6,7 +6,7 @@ using DreamLauncher.Models;
 
 namespace DreamLauncher.Services;
 
-public sealed class LauncherApiService
+public sealed class LauncherApiService(string apiUrl)
 {
     /// <summary>
     /// One shared client for every call; requests abandon after 8 seconds and fall into the catch
@@ -43,7 +43,7 @@ public sealed class LauncherApiService
     {
         try
         {
-            var url = $"https://launcher-api.example/api/v1/launcher?count={count}&format=html";
+            var url = $"{apiUrl}?count={count}&format=html";
 
             using var response = await Http.GetAsync(url, ct);
             if (!response.IsSuccessStatusCode)
